@@ -111,6 +111,7 @@ namespace MidiMedleyMaker
             // Uses a single tempo, the first tempo event found, and ignores later changes. The
             // result only inverts TicksToSeconds for single-tempo files.
             double avgTempo = 500000;
+            bool tempoFound = false;
             foreach (var track in midiFile.Events)
             {
                 foreach (var e in track)
@@ -118,12 +119,12 @@ namespace MidiMedleyMaker
                     if (e is TempoEvent te)
                     {
                         avgTempo = te.MicrosecondsPerQuarterNote;
+                        tempoFound = true;
                         break;
                     }
                 }
-                // Stops once a track has yielded a tempo. A first tempo of exactly 500000 does not
-                // stop the scan, so a later track's first tempo can replace it.
-                if (avgTempo != 500000) break;
+                // Stops once a track has yielded a tempo, whatever its value.
+                if (tempoFound) break;
             }
 
             double ticksPerSecond = (ticksPerQuarterNote * 1000000.0) / avgTempo;

@@ -314,13 +314,15 @@ namespace MidiMedleyMaker
                 // 経過時間に基づいてティック位置を進める
                 DateTime now = DateTime.Now;
                 double elapsedMs = (now - lastUpdateTime).TotalMilliseconds;
-                lastUpdateTime = now;
 
                 // ティック位置を更新
                 double ticksPerMs = (ticksPerQuarterNote * 1000000.0) / microsecondsPerQuarterNote / 1000.0;
-                // This converts milliseconds to ticks. For example, 480 ticks per quarter at
-                // 500000 µs per quarter gives 0.96 ticks/ms, so a 5 ms tick adds about 4 ticks.
+                // This converts milliseconds to whole ticks. Only the time of those ticks is
+                // consumed, so the fraction carries into the next callback. For example, 480 ticks
+                // per quarter at 500000 µs per quarter gives 0.96 ticks/ms, so a 5 ms callback
+                // adds 4 ticks and keeps about 0.83 ms for the next one.
                 long ticksToAdd = (long)(elapsedMs * ticksPerMs);
+                lastUpdateTime = lastUpdateTime.AddTicks((long)(ticksToAdd / ticksPerMs * TimeSpan.TicksPerMillisecond));
                 currentTicks += ticksToAdd;
 
                 // 現在の位置までのイベントを送信
@@ -398,6 +400,11 @@ namespace MidiMedleyMaker
                         controlEvent.ControllerValue, 
                         controlEvent.Channel).RawData);
                 }
+                // PitchWheelChangeEventの場合
+                else if (midiEvent is PitchWheelChangeEvent pitchEvent)
+                {
+                    midiOut.Send(pitchEvent.GetAsShortMessage());
+                }
             }
             catch
             {
@@ -432,12 +439,12 @@ namespace MidiMedleyMaker
             activeNotes.Clear();
 
             // 全チャンネルにオールノートオフを送信
-            for (int channel = 0; channel < 16; channel++)
+            for (int channel = 1; channel <= 16; channel++)
             {
                 try
                 {
                     // Controller 123 is the standard MIDI All Notes Off. It catches notes not
-                    // recorded in activeNotes.
+                    // recorded in activeNotes. MidiMessage numbers channels 1 to 16.
                     midiOut.Send(MidiMessage.ChangeControl(123, 0, channel).RawData); // All Notes Off
                 }
                 catch

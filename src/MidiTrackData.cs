@@ -414,23 +414,19 @@ namespace MidiMedleyMaker
                             {
                                 int cur = ml.CurrentLine;
                                 // The first 0 after a start stays on line 4 when nothing has been
-                                // revealed there yet. Otherwise it jumps to line 5 and adds a
-                                // newline, without flushing line 4.
+                                // revealed there yet, and places the set's deferred newline.
+                                // Otherwise it takes the normal step below, which flushes line 4
+                                // and places the newline as it moves to line 5.
+                                bool holdLine4 = false;
                                 if (ml.JustStartedSet)
                                 {
                                     ml.JustStartedSet = false;
                                     // If this is the very first 0 after StartSet AND nothing consumed yet,
                                     // just hold the first segment on line 4 — do NOT advance yet.
                                     var idx4 = ml.LastIdx.TryGetValue(4, out var li4) ? li4 : 0;
-                                    if (ml.CurrentLine == 4 && idx4 == 0)
+                                    holdLine4 = ml.CurrentLine == 4 && idx4 == 0;
+                                    if (holdLine4 && ml.NeedsSetNewline)
                                     {
-                                        Log($"[ExtractLyrics][CC {cc}] first 0 after StartSet → stay on line 4 (no emit yet)");
-                                    }
-                                    else
-                                    {
-                                        ml.CurrentLine = 5;
-                                        ml.LastIdx[ml.CurrentLine] = 0;
-
                                         Lyrics.Add(new LyricEvent
                                         {
                                             AbsoluteTime = absoluteTime,
@@ -438,10 +434,11 @@ namespace MidiMedleyMaker
                                             Track = t
                                         });
                                         lyricCount++;
-                                        Log($"[ExtractLyrics][CC {cc}] first 0 after StartSet → go line 5 (newline placed)");
+                                        Log($"[ExtractLyrics][CC {cc}] first 0 after StartSet → stay on line 4 (set newline placed)");
                                     }
+                                    ml.NeedsSetNewline = false;
                                 }
-                                else
+                                if (!holdLine4)
                                 {
                                     // A normal 0 step flushes in this order: the buffered partial
                                     // word at its own start tick, then the unrevealed tail of the
