@@ -57,7 +57,8 @@ namespace MidiMedleyMaker
 
             double totalSeconds = 0.0;
             long currentTick = startTick;
-            double currentTempoUsPerQn = tempoEvents[0].microsecondsPerQuarterNote;
+            // Until the first tempo change the default 500000 us per quarter holds.
+            double currentTempoUsPerQn = 500000;
 
             // Finds the tempo already in force at startTick, so the first stretch uses the right
             // rate.
@@ -134,6 +135,9 @@ namespace MidiMedleyMaker
         public static double GetTempoAtTick(MidiFile midiFile, long tick)
         {
             double currentTempo = 500000;
+            // Tracks are scanned one after another, so the latest change before the tick wins
+            // by its own tick, not by its track's place.
+            long currentTempoTick = -1;
 
             foreach (var track in midiFile.Events)
             {
@@ -142,9 +146,10 @@ namespace MidiMedleyMaker
                     // Each track is assumed to be in time order; scanning stops at the first event
                     // past the tick.
                     if (e.AbsoluteTime > tick) break;
-                    if (e is TempoEvent te)
+                    if (e is TempoEvent te && e.AbsoluteTime >= currentTempoTick)
                     {
                         currentTempo = te.MicrosecondsPerQuarterNote;
+                        currentTempoTick = e.AbsoluteTime;
                     }
                 }
             }

@@ -20,6 +20,10 @@ namespace MidiMedleyMaker
         private HashSet<int> activeNotes;
         private int ticksPerQuarterNote;
         private double microsecondsPerQuarterNote;
+        // The tempo in force at the segment's start, restored when playback stops.
+        private double segmentStartMicrosecondsPerQuarterNote = 500000;
+        // Guards the position, event index, tempo and note set shared with the timer callback.
+        private readonly object playbackLock = new object();
         private DateTime lastUpdateTime;
 
         public event EventHandler<long> PositionChanged;
@@ -72,6 +76,7 @@ namespace MidiMedleyMaker
 
             // 開始位置でのテンポを取得
             microsecondsPerQuarterNote = MidiDurationCalculator.GetTempoAtTick(midiFile, startTick);
+            segmentStartMicrosecondsPerQuarterNote = microsecondsPerQuarterNote;
 
             // 指定範囲のイベントを収集し、ノートペアリング補正を適用
             var active = new Dictionary<int, NoteOnEvent>();
@@ -102,7 +107,7 @@ namespace MidiMedleyMaker
                             active.Remove(key); // 後続のNote Onで再開
                         }
                     }
-                    else if (ev is NoteEvent noteEvent)
+                    else if (ev is NoteEvent noteEvent && noteEvent.CommandCode != MidiCommandCode.KeyAfterTouch)
                     {
                         int key = (noteEvent.Channel * 128) + noteEvent.NoteNumber;
                         active.Remove(key); // NoteOff で解除
@@ -158,7 +163,8 @@ namespace MidiMedleyMaker
                         else if (midiEvent is NoteEvent noteEvent)
                         {
                             int key = (noteEvent.Channel * 128) + noteEvent.NoteNumber;
-                            activeEndingNotes.Remove(key);
+                            if (noteEvent.CommandCode != MidiCommandCode.KeyAfterTouch)
+                                activeEndingNotes.Remove(key);
 
                             var newNoteEvent = new NoteEvent(relativeTime,
                                 noteEvent.Channel, 
@@ -220,28 +226,31 @@ namespace MidiMedleyMaker
         /// </summary>
         public void Play()
         {
-            if (isPlaying || previewEvents == null || previewEvents.Count == 0 || midiOut == null)
-                return;
-
-            isPlaying = true;
-            
-            // 現在の位置から再生を開始するイベントインデックスを見つける
-            currentEventIndex = 0;
-            // Events before the current position are skipped rather than replayed. This includes
-            // patch, controller and tempo events, so resuming mid-segment keeps whatever state the
-            // device and tempo field already hold.
-            while (currentEventIndex < previewEvents.Count && 
-                   previewEvents[currentEventIndex].AbsoluteTime < currentTicks)
+            lock (playbackLock)
             {
-                currentEventIndex++;
-            }
+                if (isPlaying || previewEvents == null || previewEvents.Count == 0 || midiOut == null)
+                    return;
 
-            // This sets the elapsed-time baseline, so the first callback advances by roughly zero
-            // ticks instead of the time spent paused.
-            lastUpdateTime = DateTime.Now;
+                isPlaying = true;
             
-            // 再生タイマーを開始（より細かい間隔で更新）
-            playbackTimer = new Timer(PlaybackCallback, null, 0, 5);
+                // 現在の位置から再生を開始するイベントインデックスを見つける
+                currentEventIndex = 0;
+                // Events before the current position are skipped rather than replayed. This includes
+                // patch, controller and tempo events, so resuming mid-segment keeps whatever state the
+                // device and tempo field already hold.
+                while (currentEventIndex < previewEvents.Count && 
+                       previewEvents[currentEventIndex].AbsoluteTime < currentTicks)
+                {
+                    currentEventIndex++;
+                }
+
+                // This sets the elapsed-time baseline, so the first callback advances by roughly zero
+                // ticks instead of the time spent paused.
+                lastUpdateTime = DateTime.Now;
+            
+                // 再生タイマーを開始（より細かい間隔で更新）
+                playbackTimer = new Timer(PlaybackCallback, null, 0, 5);
+            }
         }
 
         /// <summary>
@@ -249,15 +258,18 @@ namespace MidiMedleyMaker
         /// </summary>
         public void Pause()
         {
-            if (!isPlaying)
-                return;
+            lock (playbackLock)
+            {
+                if (!isPlaying)
+                    return;
 
-            isPlaying = false;
-            playbackTimer?.Dispose();
-            playbackTimer = null;
+                isPlaying = false;
+                playbackTimer?.Dispose();
+                playbackTimer = null;
 
-            // 再生中のノートをすべて停止
-            StopAllNotes();
+                // 再生中のノートをすべて停止
+                StopAllNotes();
+            }
         }
 
         /// <summary>
@@ -267,8 +279,12 @@ namespace MidiMedleyMaker
         {
             Pause();
             // Stop always returns to tick 0 and reports position 0, even when nothing was playing.
-            currentTicks = 0;
-            currentEventIndex = 0;
+            lock (playbackLock)
+            {
+                currentTicks = 0;
+                currentEventIndex = 0;
+                microsecondsPerQuarterNote = segmentStartMicrosecondsPerQuarterNote;
+            }
             PositionChanged?.Invoke(this, 0);
         }
 
@@ -283,16 +299,19 @@ namespace MidiMedleyMaker
 
             // The requested position is clamped to 0..TotalTicks. For example, -5 becomes 0, and a
             // value past the end becomes TotalTicks.
-            currentTicks = Math.Max(0, Math.Min(position, TotalTicks));
-            
-            // 新しい位置に対応するイベントインデックスを見つける
-            currentEventIndex = 0;
-            // This skips events earlier than the new position, so only events at or after it are
-            // sent.
-            while (currentEventIndex < previewEvents.Count && 
-                   previewEvents[currentEventIndex].AbsoluteTime < currentTicks)
+            lock (playbackLock)
             {
-                currentEventIndex++;
+                currentTicks = Math.Max(0, Math.Min(position, TotalTicks));
+            
+                // 新しい位置に対応するイベントインデックスを見つける
+                currentEventIndex = 0;
+                // This skips events earlier than the new position, so only events at or after it are
+                // sent.
+                while (previewEvents != null && currentEventIndex < previewEvents.Count && 
+                       previewEvents[currentEventIndex].AbsoluteTime < currentTicks)
+                {
+                    currentEventIndex++;
+                }
             }
 
             PositionChanged?.Invoke(this, currentTicks);
@@ -311,38 +330,45 @@ namespace MidiMedleyMaker
 
             try
             {
-                // 経過時間に基づいてティック位置を進める
-                DateTime now = DateTime.Now;
-                double elapsedMs = (now - lastUpdateTime).TotalMilliseconds;
-
-                // ティック位置を更新
-                double ticksPerMs = (ticksPerQuarterNote * 1000000.0) / microsecondsPerQuarterNote / 1000.0;
-                // This converts milliseconds to whole ticks. Only the time of those ticks is
-                // consumed, so the fraction carries into the next callback. For example, 480 ticks
-                // per quarter at 500000 µs per quarter gives 0.96 ticks/ms, so a 5 ms callback
-                // adds 4 ticks and keeps about 0.83 ms for the next one.
-                long ticksToAdd = (long)(elapsedMs * ticksPerMs);
-                lastUpdateTime = lastUpdateTime.AddTicks((long)(ticksToAdd / ticksPerMs * TimeSpan.TicksPerMillisecond));
-                currentTicks += ticksToAdd;
-
-                // 現在の位置までのイベントを送信
-                while (currentEventIndex < previewEvents.Count &&
-                       previewEvents[currentEventIndex].AbsoluteTime <= currentTicks)
+                lock (playbackLock)
                 {
-                    var midiEvent = previewEvents[currentEventIndex];
+                    // Pause or Stop may have run while this callback waited for the lock.
+                    if (!isPlaying)
+                        return;
+
+                    // 経過時間に基づいてティック位置を進める
+                    DateTime now = DateTime.Now;
+                    double elapsedMs = (now - lastUpdateTime).TotalMilliseconds;
+
+                    // ティック位置を更新
+                    double ticksPerMs = (ticksPerQuarterNote * 1000000.0) / microsecondsPerQuarterNote / 1000.0;
+                    // This converts milliseconds to whole ticks. Only the time of those ticks is
+                    // consumed, so the fraction carries into the next callback. For example, 480 ticks
+                    // per quarter at 500000 µs per quarter gives 0.96 ticks/ms, so a 5 ms callback
+                    // adds 4 ticks and keeps about 0.83 ms for the next one.
+                    long ticksToAdd = (long)(elapsedMs * ticksPerMs);
+                    lastUpdateTime = lastUpdateTime.AddTicks((long)(ticksToAdd / ticksPerMs * TimeSpan.TicksPerMillisecond));
+                    currentTicks += ticksToAdd;
+
+                    // 現在の位置までのイベントを送信
+                    while (currentEventIndex < previewEvents.Count &&
+                           previewEvents[currentEventIndex].AbsoluteTime <= currentTicks)
+                    {
+                        var midiEvent = previewEvents[currentEventIndex];
                     
-                    // Tempoイベントの場合は処理を更新
-                    if (midiEvent is TempoEvent tempoEvent)
-                    {
-                        // A tempo change only affects the rate used on the next callback. It is
-                        // never sent to the device.
-                        microsecondsPerQuarterNote = tempoEvent.MicrosecondsPerQuarterNote;
+                        // Tempoイベントの場合は処理を更新
+                        if (midiEvent is TempoEvent tempoEvent)
+                        {
+                            // A tempo change only affects the rate used on the next callback. It is
+                            // never sent to the device.
+                            microsecondsPerQuarterNote = tempoEvent.MicrosecondsPerQuarterNote;
+                        }
+                        else
+                        {
+                            SendMidiEvent(midiEvent);
+                        }
+                        currentEventIndex++;
                     }
-                    else
-                    {
-                        SendMidiEvent(midiEvent);
-                    }
-                    currentEventIndex++;
                 }
 
                 PositionChanged?.Invoke(this, currentTicks);
@@ -380,6 +406,11 @@ namespace MidiMedleyMaker
                     // recorded as sounding.
                     if (noteOn.Velocity > 0)
                         activeNotes.Add(noteOn.Channel * 128 + noteOn.NoteNumber);
+                }
+                // Polyphonic aftertouch is a NoteEvent too, but it leaves the note sounding.
+                else if (midiEvent.CommandCode == MidiCommandCode.KeyAfterTouch)
+                {
+                    midiOut.Send(midiEvent.GetAsShortMessage());
                 }
                 // NoteEventの場合（NoteOffも含む）
                 else if (midiEvent is NoteEvent noteEvent)

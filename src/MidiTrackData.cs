@@ -655,6 +655,28 @@ namespace MidiMedleyMaker
                         }
                     }
                 }
+                // The track's end flushes what no later 0 step did: the buffered word at its
+                // start tick, then the unrevealed tail of a line revealed in part, at the last
+                // event's tick.
+                if (ml.IsMLive)
+                {
+                    if (!string.IsNullOrWhiteSpace(ml.AccumulatedChunk))
+                    {
+                        Lyrics.Add(new LyricEvent { AbsoluteTime = ml.AccumulatedStartTick, Text = ml.AccumulatedChunk, Track = t });
+                        lyricCount++;
+                    }
+                    int endIdx = ml.LastIdx.TryGetValue(ml.CurrentLine, out var storedEndIdx) ? storedEndIdx : 0;
+                    if (endIdx > 0 && NeedsFlush(ml.CurrentLine))
+                    {
+                        long endTime = MidiFile.Events[t].Last().AbsoluteTime;
+                        var endWords = ml.LineText[ml.CurrentLine].Substring(endIdx).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        for (int i = 0; i < endWords.Length; i++)
+                        {
+                            Lyrics.Add(new LyricEvent { AbsoluteTime = endTime, Text = i < endWords.Length - 1 ? endWords[i] + " " : endWords[i], Track = t });
+                            lyricCount++;
+                        }
+                    }
+                }
                 Log($"Track {t} (MLive={ml.IsMLive}) Lyrics extracted: {lyricCount}");
             }
             // OrderBy is stable, so events on the same tick keep their insertion order. This keeps

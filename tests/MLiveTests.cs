@@ -66,19 +66,20 @@ namespace MidiMedleyMaker.Tests
         [Fact]
         public void OnlyValidLinesAndControllersReveal()
         {
-            // Line 4, then the values 0..8 and 15 on a controller.
+            // Line 4, then the values 0..8 and 12 on a controller.
             List<MidiEvent> Track(MidiEvent line, int controller)
             {
                 var events = new List<MidiEvent> { line };
                 for (int value = 0; value <= 8; value++)
                     Send(events, t => TestMidi.Cc(t, controller, value));
-                Send(events, t => TestMidi.Cc(t, controller, 15));
+                Send(events, t => TestMidi.Cc(t, controller, 12));
                 return events;
             }
 
-            // Eight good increments teach the controller, so the value 15 (tick 660) reveals.
+            // Eight good increments teach the controller, so the value 12 (tick 660) reveals up to
+            // "wo", and the track's end adds that word and the line's unrevealed tail.
             var learned = Lyrics(Track(Line(60, 4, Text), 20));
-            Assert.Equal(new[] { "hello ", "big " }, learned.Select(l => l.Text));
+            Assert.Equal(new[] { "hello ", "big ", "wo", "rld" }, learned.Select(l => l.Text));
             Assert.Equal(660, learned[0].AbsoluteTime);
 
             // Sustain (CC64) is never a timing controller.

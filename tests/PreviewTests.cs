@@ -74,6 +74,29 @@ namespace MidiMedleyMaker.Tests
         }
 
         [Fact]
+        public void ReplayStartsAtTheSegmentsOwnTempo()
+        {
+            // The segment 96..288 holds half a second at 120 BPM, then 96 ticks at four times that
+            // speed.
+            var song = TestMidi.Build(96, TestMidi.Note(0, 60, 400).Concat(new[] { new TempoEvent(500000, 0), new TempoEvent(125000, 192) }));
+            using (var player = new MidiPreviewPlayer())
+            using (var stopped = new ManualResetEventSlim())
+            {
+                player.PlaybackStopped += (s, e) => stopped.Set();
+                player.LoadMidiSegment(song, 96, 288);
+                Assert.Equal(0.625, player.TotalSeconds, 9);
+                for (int run = 1; run <= 2; run++)
+                {
+                    stopped.Reset();
+                    var clock = Stopwatch.StartNew();
+                    player.Play();
+                    Assert.True(stopped.Wait(TimeSpan.FromSeconds(10)), "PlaybackStopped never fired");
+                    Assert.True(clock.Elapsed.TotalSeconds > 0.8 * player.TotalSeconds, $"run {run} took {clock.Elapsed.TotalSeconds:F2} s");
+                }
+            }
+        }
+
+        [Fact]
         public void SeekStaysWithinTheSegment()
         {
             using (var player = new MidiPreviewPlayer())

@@ -38,6 +38,9 @@ namespace MidiMedleyMaker.Tests
             Assert.Equal("00:06", MidiDurationCalculator.FormatTicks(file, 3840));
             // The first tempo (500000 on track 0) is the one used, not track 1's.
             Assert.Equal(960, MidiDurationCalculator.SecondsToTicks(file, 1.0));
+            // Before a song's first tempo change, 120 BPM holds: 2 s, then 4 s at half speed.
+            Assert.Equal(6.0, MidiDurationCalculator.CalculateDuration(TestMidi.Build(480,
+                new MidiEvent[] { new TempoEvent(1000000, 1920) }.Concat(TestMidi.Note(0, 60, 3840)))), 9);
             Assert.Equal(0.0, MidiDurationCalculator.CalculateDuration(null));
             Assert.Equal(0.0, MidiDurationCalculator.CalculateSegmentDuration(file, 100, 100));
         }
