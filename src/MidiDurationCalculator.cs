@@ -49,16 +49,16 @@ namespace MidiMedleyMaker
             // they can be walked in order.
             tempoEvents = tempoEvents.OrderBy(t => t.tick).ToList();
 
-            if (tempoEvents.Count == 0)
+            if (tempoEvents.Count == 0 || tempoEvents[0].tick > 0)
             {
-                // With no tempo events the default is 500000 us per quarter (120 BPM).
-                tempoEvents.Add((0, 500000));
+                // Until the first tempo event, and with none, the default is 500000 us per quarter
+                // (120 BPM).
+                tempoEvents.Insert(0, (0, 500000));
             }
 
             double totalSeconds = 0.0;
             long currentTick = startTick;
-            // Until the first tempo change the default 500000 us per quarter holds.
-            double currentTempoUsPerQn = 500000;
+            double currentTempoUsPerQn = tempoEvents[0].microsecondsPerQuarterNote;
 
             // Finds the tempo already in force at startTick, so the first stretch uses the right
             // rate.
