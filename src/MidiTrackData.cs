@@ -137,9 +137,7 @@ namespace MidiMedleyMaker
                 // count.
                 var scoreByCcCh = new Dictionary<int, int[]>(); // idx: 0=lastVal,1=incrementsGood,2=zeros,3=total
                 int learnIncrements = 0;
-                // Despite the name, this limit is compared against a tick difference, not
-                // milliseconds.
-                const int BLOCK_MS = 40000; // ~40s: if we saw few increments after learning, learn again
+                const int RELEARN_WINDOW_TICKS = 40000; // if we saw few increments this long after learning, learn again
                 long learnedAtTick = -1;
 
                 // When a track has real Lyric meta events, both plain Text meta events and the
@@ -339,7 +337,7 @@ namespace MidiMedleyMaker
                                 }
                             }
                         }
-                        else if (learnedAtTick >= 0 && absoluteTime - learnedAtTick > BLOCK_MS && learnIncrements < 5)
+                        else if (learnedAtTick >= 0 && absoluteTime - learnedAtTick > RELEARN_WINDOW_TICKS && learnIncrements < 5)
                         {
                             Log($"[Detect][Extract] Re-learn timer (few increments) at tick {absoluteTime} (prev CC {learnedCc} ch {learnedCh})");
                             // The event that triggers re-learning is not used for reveal or
