@@ -111,7 +111,7 @@ namespace MidiMedleyMaker
 
             // Uses a single tempo, the first tempo event found, and ignores later changes. The
             // result only inverts TicksToSeconds for single-tempo files.
-            double avgTempo = 500000;
+            double firstTempo = 500000;
             bool tempoFound = false;
             foreach (var track in midiFile.Events)
             {
@@ -119,7 +119,7 @@ namespace MidiMedleyMaker
                 {
                     if (e is TempoEvent te)
                     {
-                        avgTempo = te.MicrosecondsPerQuarterNote;
+                        firstTempo = te.MicrosecondsPerQuarterNote;
                         tempoFound = true;
                         break;
                     }
@@ -128,7 +128,7 @@ namespace MidiMedleyMaker
                 if (tempoFound) break;
             }
 
-            double ticksPerSecond = (ticksPerQuarterNote * 1000000.0) / avgTempo;
+            double ticksPerSecond = (ticksPerQuarterNote * 1000000.0) / firstTempo;
             return (long)(seconds * ticksPerSecond);
         }
 
