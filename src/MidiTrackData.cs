@@ -147,9 +147,6 @@ namespace MidiMedleyMaker
 
                 foreach (var evt in MidiFile.Events[t])
                 {
-                    // This is recreated for every event and is only written, so it carries nothing
-                    // between events.
-                    var ccLastText = new Dictionary<int, string>();
                     long absoluteTime = evt.AbsoluteTime;
 
                     // 1) Standard MIDI text meta events (Lyric or Text)
@@ -224,8 +221,6 @@ namespace MidiMedleyMaker
                                     // longer, the whole text is logged as the delta.
                                     string deltaNew = newText.Length > prevText.Length ? newText.Substring(prevText.Length) : newText;
 
-                                    if (ml.LineText.TryGetValue(lineNum, out var prevBefore)) ccLastText[lineNum] = prevBefore;
-
                                     // A new write replaces the line text completely. The cursor is
                                     // kept, so a line that is rewritten with a longer text
                                     // continues from where it was.
@@ -261,7 +256,7 @@ namespace MidiMedleyMaker
                     // 4) M-Live path:
                     //    IMPORTANT: We learn MLive timing CC only if the track looks Sync-style.
                     //    We also explicitly IGNORE CC0/CC32/CC64/RPN MSB-LSB for the timing choice.
-                    if (ml.IsMLive && evt is MidiEvent mev && mev is ControlChangeEvent ccc)
+                    if (ml.IsMLive && evt is ControlChangeEvent ccc)
                     {
                         // The learning and reveal state machine runs for every controller event,
                         // even on the same event that was just logged in the CC31 branch above.
