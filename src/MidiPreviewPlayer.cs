@@ -90,15 +90,15 @@ namespace MidiMedleyMaker
                     if (ev.AbsoluteTime >= endTick) break;
 
                     // NoteOn
-                    if (ev is NoteOnEvent non && non.Velocity > 0)
+                    if (ev is NoteOnEvent noteOn && noteOn.Velocity > 0)
                     {
                         // The key packs channel and note into one int. Note numbers stay below
                         // 128, so "/ 128" and "% 128" recover them. Example: channel 2, note 60
                         // gives 316, and 316 / 128 = 2 with 316 % 128 = 60.
-                        int key = (non.Channel * 128) + non.NoteNumber;
+                        int key = (noteOn.Channel * 128) + noteOn.NoteNumber;
                         if (ev.AbsoluteTime < startTick)
                         {
-                            active[key] = non; // セグメント開始前に発音しているノート
+                            active[key] = noteOn; // セグメント開始前に発音しているノート
                         }
                         else
                         {

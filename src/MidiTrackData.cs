@@ -189,32 +189,32 @@ namespace MidiMedleyMaker
 
                     }
                     // 2) M-Live SysEx text lines — be stricter about header
-                    else if (evt.CommandCode == MidiCommandCode.Sysex && evt is SysexEvent sx && TryGetSysexPayload(sx, out var bytes0) && bytes0 != null && bytes0.Length >= 6)
+                    else if (evt.CommandCode == MidiCommandCode.Sysex && evt is SysexEvent sx && TryGetSysexPayload(sx, out var payload) && payload != null && payload.Length >= 6)
                     {
                         // A line payload must start with these four bytes, and the next byte is
                         // the line number. One matching event is enough to switch the whole track
                         // into the M-Live path, but only on tracks without Lyric events.
-                        if (!hasKar && bytes0[0] == 0x00 && bytes0[1] == 0x20 && (bytes0[2] == 0x24 || bytes0[2] == 0x36) && bytes0[3] == 0x00)
+                        if (!hasKar && payload[0] == 0x00 && payload[1] == 0x20 && (payload[2] == 0x24 || payload[2] == 0x36) && payload[3] == 0x00)
                         {
                             ml.IsMLive = true;
-                            int lineNum = bytes0[4];
+                            int lineNum = payload[4];
                             // Only lines 4..7 carry lyrics. Any other line number marks the track
                             // as M-Live but stores no text.
                             if (lineNum >= 4 && lineNum <= 7)
                             {
                                 int offset = 5;
-                                int len = bytes0.Length - offset;
+                                int len = payload.Length - offset;
                                 // The trailing F7 (SysEx end byte) is trimmed first, then a
                                 // trailing line feed, so the stored text holds only the visible
                                 // characters.
-                                if (len > 0 && bytes0[bytes0.Length - 1] == 0xF7) len--;
-                                if (len > 0 && bytes0[offset + len - 1] == 0x0A) len--;
+                                if (len > 0 && payload[payload.Length - 1] == 0xF7) len--;
+                                if (len > 0 && payload[offset + len - 1] == 0x0A) len--;
                                 if (len > 0)
                                 {
                                     // Latin-1 maps each byte to exactly one char, which keeps
                                     // character indexes equal to the byte offsets that the
                                     // controller values point at.
-                                    string newText = Encoding.GetEncoding("ISO-8859-1").GetString(bytes0, offset, len);
+                                    string newText = Encoding.GetEncoding("ISO-8859-1").GetString(payload, offset, len);
 
                                     string prevText = ml.LineText.TryGetValue(lineNum, out var prev) ? prev : "";
                                     // The delta is used only for the log. When the new text is not
