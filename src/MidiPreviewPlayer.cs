@@ -474,9 +474,9 @@ namespace MidiMedleyMaker
             {
                 try
                 {
-                    // Controller 123 is the standard MIDI All Notes Off. It catches notes not
-                    // recorded in activeNotes. MidiMessage numbers channels 1 to 16.
-                    midiOut.Send(MidiMessage.ChangeControl(123, 0, channel).RawData); // All Notes Off
+                    // This catches notes not recorded in activeNotes. MidiMessage numbers
+                    // channels 1 to 16.
+                    midiOut.Send(MidiMessage.ChangeControl((int)MidiController.AllNotesOff, 0, channel).RawData);
                 }
                 catch
                 {
