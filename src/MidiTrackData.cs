@@ -267,12 +267,12 @@ namespace MidiMedleyMaker
                         // --- learn per (cc,ch) while we still don't know which is the timing controller ---
                         // NEVER count classic banks/RPN as "timing controller"
                         bool banned =
-                            cc == 0 ||  // Bank MSB
-                            cc == 32 || // Bank LSB
-                            cc == 64 || // Sustain
+                            cc == (int)MidiController.BankSelect ||
+                            cc == (int)MidiController.BankSelectLsb ||
+                            cc == (int)MidiController.Sustain ||
                             cc == 98 || cc == 99 || cc == 100 || cc == 101 ||  // NRPN/RPN LSB/MSB
                             cc == 0x5B || cc == 0x5D || // reverb/chorus depth
-                            cc == 0x01 || // Modulation Wheel
+                            cc == (int)MidiController.Modulation ||
                             cc == CC_DATA_ENTRY_MSB;
 
                         // Open the pick window on the first eligible controller
