@@ -4,8 +4,8 @@ using NAudio.Midi;
 namespace MidiMedleyMaker
 {
     /// <summary>
-    /// Per-line lyric state for live playback, keyed by line number. LastIdx holds how far each
-    /// line's text has been consumed.
+    /// Per-track state of M-Live SysEx lyric lines, keyed by line number. LastIdx holds how far
+    /// each line's text has been consumed.
     /// </summary>
     internal sealed class MLiveState
     {
